@@ -17,7 +17,6 @@ static class Program
 
     static int Main(string[] args)
     {
-        if (args.Length != 2) { Console.WriteLine("usage: Example.exe ADDRESS PORT"); return 2; }
         if (!Ok(device.Connect_Net(args[0], int.Parse(args[1])))) return 1;
         foreach (var (enroll, name, card) in new[] { ("1", "Ann", "1001"), ("2", "Bob", "2002") })
             Ok(device.SetStrCardNumber(card) && device.SSR_SetUserInfo(1, enroll, name, "", 0, true));

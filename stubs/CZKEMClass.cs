@@ -109,11 +109,9 @@ namespace zkemkeeper
         }
 
         public bool SSR_SetUserInfo(int dwMachineNumber, string dwEnrollNumber, string Name, string Password, int Privilege, bool Enabled) =>
-            Change(!string.IsNullOrEmpty(dwEnrollNumber), () =>
-            {
-                users[dwEnrollNumber] = new User { Enroll = dwEnrollNumber, Name = Name, Password = Password, Privilege = Privilege, Enabled = Enabled, Card = card };
-                card = "";
-            }) && Log(dwMachineNumber, OpSetUser, dwEnrollNumber);
+            Change(!string.IsNullOrEmpty(dwEnrollNumber),
+                () => users[dwEnrollNumber] = new User { Enroll = dwEnrollNumber, Name = Name, Password = Password, Privilege = Privilege, Enabled = Enabled, Card = card })
+            && Log(dwMachineNumber, OpSetUser, dwEnrollNumber);
 
         // Enroll numbers in numeric order: shorter first, then by text.
         public bool ReadAllUserID(int dwMachineNumber) =>

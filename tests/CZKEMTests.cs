@@ -35,7 +35,7 @@ public class CZKEMTests
         Assert.True(device.SSR_SetUserInfo(1, "2", "Bob", "", 0, true));
     }
 
-    // A person verifying at the device, on the device object that CZKEM holds.
+    // A person verifying at the device that CZKEM holds.
     bool Punch(string enroll, int verifyMode, int inOutMode, int workCode) =>
         ((dynamic)typeof(CZKEM).GetField("IZKEMClassInstance", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device)).Punch(enroll, verifyMode, inOutMode, workCode);
 
@@ -87,11 +87,15 @@ public class CZKEMTests
         Assert.True(device.SSR_SetUserInfo(1, "9", "Ann", "pw", 14, true));
         Refused(-2, device.SSR_SetUserInfo(1, "", "Nobody", "", 0, true));
         Assert.True(device.SetUserTmpExStr(1, "9", 0, 1, "ANN"));
+        Assert.True(device.SetUserFaceStr(1, "9", 50, "ANNFACE", 7));
         Assert.Equal(new[] { "9 Ann pw 14 True 2002", "10 Bob  3 False 1001" }, Users());
         Assert.True(device.ClearAdministrators(1));
         Assert.True(device.SSR_DeleteEnrollDataExt(1, "9", 12));
         Assert.Equal(new[] { "10 Bob  0 False 1001" }, Users());
-        Assert.False(device.GetUserTmpExStr(1, "9", 0, out _, out _, out _));
+        Assert.Equal(0, Status(3));
+        string face = "";
+        int length = 0;
+        Assert.False(device.GetUserFaceStr(1, "9", 50, ref face, ref length));
     }
 
     [Fact]
@@ -101,6 +105,7 @@ public class CZKEMTests
         Assert.True(device.SetUserTmpExStr(1, "1", 0, 1, "LEFT"));
         Assert.True(device.SetUserTmpExStr(1, "1", 6, 3, "RIGHT"));
         Refused(-2, device.SetUserTmpExStr(1, "3", 0, 1, "NOBODY"));
+        Assert.False(device.SetUserTmpExStr(1, "1", 10, 1, "FINGER"));
         Assert.True(device.GetUserTmpExStr(1, "1", 6, out int flag, out string template, out int length));
         Assert.Equal((3, "RIGHT", 5), (flag, template, length));
         Assert.True(device.SSR_DelUserTmpExt(1, "1", 6));
@@ -151,9 +156,9 @@ public class CZKEMTests
         Assert.True(device.ReadTimeGLogData(1, start, end));
         Assert.Equal(new[] { second }, Records());
         Refused(-2, device.ReadTimeGLogData(1, "11/03/2025", end));
-        Assert.True(device.DeleteAttlogBetweenTheDate(1, start, end));
+        Assert.True(device.DeleteAttlogBetweenTheDate(1, "2025-03-10 00:00:00", "2025-03-10 23:59:59"));
         Assert.True(device.ReadGeneralLogData(1));
-        Assert.Equal(new[] { first }, Records());
+        Assert.Equal(new[] { second }, Records());
         Assert.True(device.ClearGLog(1));
         Assert.Equal(0, Status(6));
     }
