@@ -52,13 +52,13 @@ namespace ZkmkeeperAnyCpuResolve
 
             // Paths are resolved next to this assembly's own file, not the current working
             // directory, so the ZkemkeeperAnyCpu folder must be deployed beside it.
-            String currAssemblyFolder = typeof(CZKEM).Assembly.Location;
-            String loadingAssemblyPath = Path.Combine(Path.GetDirectoryName(currAssemblyFolder), libDllFolder);
+            String currAssemblyLocation = typeof(CZKEM).Assembly.Location;
+            String loadingAssemblyFolder = Path.Combine(Path.GetDirectoryName(currAssemblyLocation), libDllFolder);
 
             // Loads the interop assembly from the architecture folder, so a missing file or a DLL
             // built for the wrong bitness fails here and the constructor throws before any device
             // call is possible.
-            Assembly assembly = Assembly.LoadFrom(loadingAssemblyPath + CONST_DLL_INTEROP_FILENAME);
+            Assembly assembly = Assembly.LoadFrom(loadingAssemblyFolder + CONST_DLL_INTEROP_FILENAME);
 
             Type[] aExportedTypes = assembly.GetExportedTypes();
 
