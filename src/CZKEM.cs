@@ -60,9 +60,7 @@ namespace ZkmkeeperAnyCpuResolve
             // call is possible.
             Assembly assembly = Assembly.LoadFrom(loadingAssemblyFolder + CONST_DLL_INTEROP_FILENAME);
 
-            Type[] aExportedTypes = assembly.GetExportedTypes();
-
-            foreach (Type eachExportedType in aExportedTypes)
+            foreach (Type eachExportedType in assembly.GetExportedTypes())
             {
                 // The interface name is matched ignoring case, and only the first exported type
                 // implementing it is used; the break stops any later match from being added.
